@@ -351,12 +351,11 @@ namespace DALRITRO.Tools.DataBackup
                 // Check the data path
                 if(!Directory.Exists(dataPath))
                 {
-                    // A missing source folder is recorded as empty so the copy step is skipped.
-                    // The folder's relative name is still written to the settings, and on restore
-                    // an entry whose folder is absent from the backup stops the restore.
+                    // A missing source folder is recorded as empty, in the settings too, so the
+                    // copy step is skipped here and the entry is skipped on restore.
                     dataPath = "";
                 }
-                appSettings.Add("DataPath", MEEDataPath);
+                appSettings.Add("DataPath", dataPath.Length > 0 ? MEEDataPath : "");
 
                 // Check the signature path
                 if(!Directory.Exists(signaturePath))
@@ -364,7 +363,7 @@ namespace DALRITRO.Tools.DataBackup
                     signaturePath = "";
                 }
                 appSettings.Add(
-                    "SignaturePath", MEESginaturePath);
+                    "SignaturePath", signaturePath.Length > 0 ? MEESginaturePath : "");
 
                 // Check the package path
                 if (!Directory.Exists(packagePath))
@@ -372,7 +371,7 @@ namespace DALRITRO.Tools.DataBackup
                     packagePath = "";
                 }
                 appSettings.Add(
-                    "PackagePath", MEEPackagePath);
+                    "PackagePath", packagePath.Length > 0 ? MEEPackagePath : "");
 
                 appSettings.Add(
                     "ServerConfigFile", MEEServiceConfigPath);

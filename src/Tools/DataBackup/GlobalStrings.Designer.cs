@@ -48,7 +48,7 @@ namespace DALRITRO.Tools.DataBackup {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Restoration File could not be found at: {0}.
+        ///   Looks up a localized string similar to Backup of management server data has been completed successfully. Do you want to open the backup folder?.
         /// </summary>
         internal static string BackupBeenCompleted_Message {
             get {

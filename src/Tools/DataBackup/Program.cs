@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.ServiceProcess;
 using System.Diagnostics;
 using DALRITRO.Common;
-using DALRITRO.Tools.DataBackup.Controls;
 
 namespace DALRITRO.Tools.DataBackup
 {
