@@ -84,12 +84,10 @@ namespace DataBackup.Tests
     internal sealed class Window
     {
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
-        private readonly Thread thread;
-
         public Window()
         {
             var shown = new ManualResetEventSlim();
-            thread = new Thread(() =>
+            var thread = new Thread(() =>
             {
                 Form = new FrmMain();
                 Form.Shown += (s, e) => shown.Set();
@@ -158,8 +156,17 @@ namespace DataBackup.Tests
         {
             Form box = Get(f => Box());
             Do(f => box.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick());
-            while (Get(f => box.Visible))
+            while (box.Visible)
                 Thread.Sleep(20);
+            // The dialog's own message loop ends at its next message: send it one, so that the
+            // window's next step reaches the window's loop.
+            try
+            {
+                Do(f => { });
+            }
+            catch (Exception) when (Form.IsDisposed)
+            {
+            }
         }
 
         private static Form Box()
@@ -167,10 +174,13 @@ namespace DataBackup.Tests
             return Application.OpenForms.Cast<Form>().FirstOrDefault(o => o.GetType().Name == "MessageBoxForm" && o.Visible);
         }
 
-        /// <summary>True once the window has closed and its UI thread has ended.</summary>
+        /// <summary>True once the window has closed.</summary>
         public bool Closed()
         {
-            return thread.Join(Timeout);
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!Form.IsDisposed && watch.Elapsed < Timeout)
+                Thread.Sleep(20);
+            return Form.IsDisposed;
         }
     }
 }

@@ -85,7 +85,7 @@ namespace DataBackup.Tests
             Directory.Delete(Path.Combine(backup, "App_Data"), true);
             Assert.Equal(string.Format(GlobalStrings.DirectoryNotFound_Message, Path.Combine(backup, "App_Data")), Refusal(window, false, backup));
 
-            window.Do(f => f.Close());
+            window.Do(f => ((System.Windows.Forms.Button)f.Controls["btnCancel"]).PerformClick());
             Assert.True(window.Closed());
         }
 

@@ -64,6 +64,9 @@ namespace DALRITRO.Tools.DataBackup
             {
                 this.rbRestore.Checked = true;
             }
+
+            // The form is never shown, yet the worker reaches it through Invoke: give it its handle.
+            this.CreateHandle();
         }
         /// <summary>
         /// Executes the work.
@@ -82,12 +85,13 @@ namespace DALRITRO.Tools.DataBackup
         /// </summary>
         internal void WaitOnExecution()
         {
-            if (this.thread != null
+            // Waits until the worker has ended, letting its Invoke and BeginInvoke calls through
+            // to the form meanwhile, so that the UI thread never blocks on the worker.
+            while (this.thread != null
                 && this.thread.IsAlive)
             {
-                // With a zero timeout Join returns at once, whether or not the thread has
-                // finished.
-                this.thread.Join(System.TimeSpan.Zero);
+                this.thread.Join(System.TimeSpan.FromMilliseconds(50));
+                Application.DoEvents();
             }
         }
 

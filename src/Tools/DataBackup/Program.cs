@@ -44,13 +44,13 @@ namespace DALRITRO.Tools.DataBackup
                     Console.WriteLine("Neither backup or restore command options were passed, exiting.");
                     Environment.Exit(1);
                 }
-                // The location is the token directly after "/location". If it is missing, a
-                // message is printed but the run still goes on with an empty location.
+                // The location is the token directly after "/location".
                 if (iLocation > -1 && commandargs.Length > iLocation + 1)
                     strLocation = commandargs[iLocation+1];
                 else
                 {
                     Console.WriteLine("Restore or backup path to the file location was not specified, exiting.");
+                    Environment.Exit(1);
                 }
 
                 // Headless run: the form is built but never shown. The exit code is 0 after the
