@@ -90,12 +90,14 @@ namespace DataBackup.Tests
         }
 
         /// <summary>Backs the server up through the window; returns the backup folder.</summary>
-        internal static string BackUp(TestServer server)
+        internal static string BackUp(TestServer server, bool external = false)
         {
             string location = TestServer.NewFolder();
             var window = new Window();
             window.Start(true, location);
             Assert.Equal(GlobalStrings.BackupData_Message, window.Answer("Yes"));
+            if (external)
+                Assert.Equal(GlobalStrings.ManagementServerUseExternalDatabase_Message, window.Answer("OK"));
             Assert.Equal(GlobalStrings.BackupBeenCompleted_Message, window.Showing());
             Assert.Equal("Stopped", server.Status);
             window.Click("No");
@@ -117,7 +119,7 @@ namespace DataBackup.Tests
             Assert.Equal("Running", server.Status);
         }
 
-        private static string Refusal(Window window, bool backup, string location)
+        internal static string Refusal(Window window, bool backup, string location)
         {
             window.Start(backup, location);
             return window.Answer("OK");
