@@ -122,7 +122,7 @@ namespace DALRITRO.Common
                     if ((!excludeCurrent || process.Id != currentId)
                         && (string.Equals(process.ProcessName, processName, StringComparison.OrdinalIgnoreCase)
                             || Array.Exists(GetProcessCommandLine(process.ProcessName, process.Id), token =>
-                                string.Equals(Path.GetFileNameWithoutExtension(token), processName, StringComparison.OrdinalIgnoreCase))))
+                                string.Equals(Path.GetFileName(token), processName + ".exe", StringComparison.OrdinalIgnoreCase))))
                         return true;
                 }
                 catch (InvalidOperationException)

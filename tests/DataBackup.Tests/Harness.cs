@@ -33,6 +33,7 @@ namespace DataBackup.Tests
             Folder = NewFolder();
             string build = Path.Combine(Root, "stubs/ManagementServer/bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48");
             DALRITRO.Common.Utility.CopyDirectory(build, Folder);
+            File.Copy(Path.Combine(Root, "stubs/ManagementServer/App.config"), Path.Combine(Folder, "DALRITRO.Server.WindowsService.exe.config"), true);
             var install = Run("mono", new[] { Path.Combine(Folder, "DALRITRO.Server.WindowsService.exe"), "/install" }.Concat(installArguments).ToArray());
             Assert.Equal(0, install.Item1);
         }
