@@ -88,16 +88,26 @@ namespace DataBackup.Tests
         public Window()
         {
             var shown = new ManualResetEventSlim();
+            Exception failure = null;
             var thread = new Thread(() =>
             {
-                Form = new FrmMain();
-                Form.Shown += (s, e) => shown.Set();
-                Application.Run(Form);
+                try
+                {
+                    Form = new FrmMain();
+                    Form.Shown += (s, e) => shown.Set();
+                    Application.Run(Form);
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                    shown.Set();
+                }
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
             Assert.True(shown.Wait(Timeout), "The window did not open.");
+            Assert.Null(failure);
         }
 
         /// <summary>A window whose form is built and driven by the caller's own UI thread.</summary>
