@@ -26,7 +26,7 @@ namespace DataBackup.Tests
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             Table("1.0", null);
-            string program = Path.Combine(TestServer.Root, "stubs/SqlServer/bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48/SqlServer.exe");
+            string program = Path.Combine(TestServer.StubBuild("SqlServer"), "SqlServer.exe");
             database = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} sa S3cret! \"{2}\"", program, port, table))
             {
                 UseShellExecute = false,

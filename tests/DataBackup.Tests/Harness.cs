@@ -31,8 +31,7 @@ namespace DataBackup.Tests
         public TestServer(params string[] installArguments)
         {
             Folder = NewFolder();
-            string build = Path.Combine(Root, "stubs/ManagementServer/bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48");
-            DALRITRO.Common.Utility.CopyDirectory(build, Folder);
+            DALRITRO.Common.Utility.CopyDirectory(StubBuild("ManagementServer"), Folder);
             File.Copy(Path.Combine(Root, "stubs/ManagementServer/App.config"), Path.Combine(Folder, "DALRITRO.Server.WindowsService.exe.config"), true);
             var install = Run("mono", new[] { Path.Combine(Folder, "DALRITRO.Server.WindowsService.exe"), "/install" }.Concat(installArguments).ToArray());
             Assert.Equal(0, install.Item1);
@@ -52,6 +51,12 @@ namespace DataBackup.Tests
         public static void Uninstall()
         {
             Registry.LocalMachine.DeleteSubKeyTree(ServiceKey, false);
+        }
+
+        /// <summary>The folder a stand-in in stubs/ is built into, beside these tests.</summary>
+        public static string StubBuild(string stub)
+        {
+            return Path.Combine(Root, "stubs", stub, "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48");
         }
 
         public static string NewFolder()
