@@ -103,9 +103,10 @@ namespace DALRITRO.Common
         public static string GetFQDN()
         {
             string hostName = ClientHostInfo.GetHostName();
-            if (!ClientHostInfo.IsInDomain() || hostName.EndsWith("." + ClientHostInfo.GetDomain()))
+            if (!ClientHostInfo.IsInDomain())
                 return hostName;
-            return hostName + "." + ClientHostInfo.GetDomain();
+            string domainSuffix = "." + ClientHostInfo.GetDomain();
+            return hostName.EndsWith(domainSuffix) ? hostName : hostName + domainSuffix;
         }
 
         /// <summary>
