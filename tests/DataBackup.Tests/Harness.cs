@@ -174,15 +174,6 @@ namespace DataBackup.Tests
             Do(f => box.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick());
             while (box.Visible)
                 Thread.Sleep(20);
-            // The dialog's own message loop ends at its next message: send it one, so that the
-            // window's next step reaches the window's loop.
-            try
-            {
-                Do(f => { });
-            }
-            catch (Exception) when (Form.IsDisposed)
-            {
-            }
         }
 
         private static Form Box()
