@@ -155,11 +155,11 @@ namespace SqlServerStandIn
         }
 
         // A LOGIN7 string from its offset and length (in characters) at the given place.
-        private static string LoginString(byte[] login, int place, bool password)
+        private static string LoginString(byte[] login, int place, bool obfuscated)
         {
             int offset = BitConverter.ToUInt16(login, place), length = BitConverter.ToUInt16(login, place + 2) * 2;
             byte[] text = login.Skip(offset).Take(length).ToArray();
-            if (password)
+            if (obfuscated)
                 text = text.Select(b => (byte)(((b ^ 0xA5) << 4 | (b ^ 0xA5) >> 4) & 0xFF)).ToArray();
             return Encoding.Unicode.GetString(text);
         }
