@@ -27,9 +27,9 @@ namespace DALRITRO.Common
 		/// <returns></returns>
 		public static string MD5Encrypt(string strSource, int length)
 		{
-            // ASCII maps each non-ASCII character to '?', so strings that differ only in such
-            // characters hash the same. A null string fails here.
-            return MD5Encrypt(Encoding.ASCII.GetBytes(strSource), length);
+            // UTF-8 gives ASCII text the same bytes as ASCII and every other character its own.
+            // A null string fails here.
+            return MD5Encrypt(Encoding.UTF8.GetBytes(strSource), length);
         }
 
         /// <summary>

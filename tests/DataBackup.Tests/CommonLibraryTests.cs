@@ -33,6 +33,7 @@ namespace DataBackup.Tests
             Assert.Equal("900150983CD24FB0D6963F7D28E17F72", MD5Encryption.MD5Encrypt("abc", 32));
             Assert.Equal("3CD24FB0D6963F7D", MD5Encryption.MD5Encrypt("abc"));
             Assert.Equal("D41D8CD98F00B204E9800998ECF8427E", MD5Encryption.MD5Encrypt(new byte[0], 8));
+            Assert.NotEqual(MD5Encryption.MD5Encrypt("中文", 32), MD5Encryption.MD5Encrypt("汉字", 32));
         }
 
         [Fact]
@@ -40,6 +41,20 @@ namespace DataBackup.Tests
         {
             Assert.Equal("Shared:s;X:1;name:p;Inner:Y:2;Text:;inner;", new Outer().SerializeString());
             Assert.Equal(string.Empty, ((object)null).SerializeString());
+
+            var first = new Node();
+            first.Next = new Node { Next = first };
+            Assert.Equal("Next:Next:n;n;", first.SerializeString());
+        }
+
+        private class Node
+        {
+            public Node Next;
+
+            public override string ToString()
+            {
+                return "n";
+            }
         }
 
         private class Outer
