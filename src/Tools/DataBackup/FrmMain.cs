@@ -24,7 +24,7 @@ namespace DALRITRO.Tools.DataBackup
         #region Class Members
 
         private const string MEEDataPath = "App_Data";
-        private const string MEESginaturePath = "Data";
+        private const string MEESignaturePath = "Data";
         private const string MEEPackagePath = "PackageTemplate";
         private const string MEEServiceConfigPath = "DALRITRO.Server.WindowsService.exe.config";
         private const string MEEValidationPath = "Validation.dat";
@@ -302,7 +302,7 @@ namespace DALRITRO.Tools.DataBackup
                 
                 string dataPath = 
                     Path.Combine(sctBasePath, MEEDataPath);
-                string signaturePath = Path.Combine(sctBasePath,MEESginaturePath);
+                string signaturePath = Path.Combine(sctBasePath,MEESignaturePath);
                 string packagePath = Path.Combine(sctBasePath, MEEPackagePath);
 
                 string hostName = ClientHostInfo.GetHostName();
@@ -367,7 +367,7 @@ namespace DALRITRO.Tools.DataBackup
                     signaturePath = "";
                 }
                 appSettings.Add(
-                    "SignaturePath", signaturePath.Length > 0 ? MEESginaturePath : "");
+                    "SignaturePath", signaturePath.Length > 0 ? MEESignaturePath : "");
 
                 // Check the package path
                 if (!Directory.Exists(packagePath))
@@ -405,7 +405,7 @@ namespace DALRITRO.Tools.DataBackup
                 {
                     Utility.CopyDirectory(
                         signaturePath, Path.Combine(
-                        backupBasePath, MEESginaturePath));
+                        backupBasePath, MEESignaturePath));
                 }
                 // 3. Package Template
                 if (packagePath.Length > 0)
@@ -822,7 +822,7 @@ namespace DALRITRO.Tools.DataBackup
                 {
                     Utility.CopyDirectory(
                         signaturePath, Path.Combine(
-                        servicePath, MEESginaturePath));
+                        servicePath, MEESignaturePath));
                 }
                 // 3. Package File
                 if (!string.IsNullOrEmpty(packagePath))
