@@ -66,12 +66,12 @@ namespace DALRITRO.Common
                 byte[] bom = new byte[3];
                 // ReadByte returns -1 only at end of stream, and the length check above rules that
                 // out for these bytes.
-                bom[0] = (byte)(ushort)stream.ReadByte();
-                bom[1] = (byte)(ushort)stream.ReadByte();
+                bom[0] = (byte)stream.ReadByte();
+                bom[1] = (byte)stream.ReadByte();
                 // For a two-byte file the third byte stays 0, so only the two-byte marks can
                 // match.
                 if (stream.Length > 2)
-                    bom[2] = (byte)(ushort)stream.ReadByte();
+                    bom[2] = (byte)stream.ReadByte();
 
                 // restore the seek position
                 stream.Seek(originalSeekPosition, SeekOrigin.Begin);
