@@ -87,7 +87,6 @@ namespace DALRITRO.Tools.DataBackup
                     // form.
                     for (int i = 0; i < curProcessCommandLine.Length; i++)
                     {
-                        string curProcessCommandLineOption = curProcessCommandLine[i];
                         // The topmost owner form keeps the warning above other windows.
                         Form dummyform = new Form();
                         dummyform.TopMost = true;
